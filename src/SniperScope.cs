@@ -71,22 +71,8 @@ namespace ScheduleIEndgameArsenal
         // and can spuriously leave the reticle on after simple input release.
         private static bool ScopeAllowsZoom(Equippable_RangedWeapon weapon)
         {
-            var camera = PlayerSingleton<PlayerCamera>.Instance;
-            var inventory = PlayerSingleton<PlayerInventory>.Instance;
-            var player = Player.Local;
-            return Application.isFocused && Time.timeScale>0f
-                   && !GameInput.IsTyping
-                   && weapon.isActiveAndEnabled && !weapon.IsReloading
-                   && weapon.aimStarted
-                   && GameInput.GetButton(GameInput.ButtonCode.SecondaryClick)
-                   && inventory!=null
-                   && inventory.HotbarEnabled && inventory.EquippingEnabled
-                   && player!=null && !player.IsArrested && !player.IsTased
-                   && !player.IsUnconscious && !player.IsRagdolled
-                   && !player.IsSleeping && !player.IsInVehicle
-                   && camera!=null && camera.ActiveUIElementCount==0
-                   && !camera.FreeCamEnabled
-                   && (PauseMenu.Instance==null || !PauseMenu.Instance.IsPaused);
+            return WeaponBehavior.GameplayAllowsFire(weapon) && weapon.aimStarted
+                   && GameInput.GetButton(GameInput.ButtonCode.SecondaryClick);
         }
 
         internal static bool IsFullyScoped(Equippable_RangedWeapon weapon)

@@ -1,5 +1,8 @@
 using HarmonyLib;
 using Il2CppScheduleOne.AvatarFramework;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Equipping;
+using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.NPCs;
 using Il2CppInterop.Runtime.InteropTypes;
 using System;
@@ -37,6 +40,36 @@ internal static class SniperTargets
         var stale = targets.Values.ToArray();
         targets.Clear();
         foreach (var avatar in stale) RefreshNativeCull(avatar);
+    }
+
+    internal static void PrepareShot(Equippable_RangedWeapon weapon)
+    {
+        try
+        {
+            var camera = PlayerSingleton<PlayerCamera>.Instance?.Camera;
+            if (WeaponBehavior.GetSpec(weapon)?.Id != "eg_sniper"
+                || !SniperScope.IsFullyScoped(weapon) || camera == null)
+            {
+                Reset();
+                return;
+            }
+
+            var changed = weaponPointer != weapon.Pointer;
+            scopedCamera = camera;
+            weaponPointer = weapon.Pointer;
+            range = weapon.Range;
+            // Walking every NPC is spaced out; a different weapon refreshes at once.
+            if (changed || Time.time >= nextRefresh)
+            {
+                nextRefresh = Time.time + 0.25f;
+                RefreshTargets();
+            }
+        }
+        catch (Exception ex)
+        {
+            Report(ex);
+            Reset();
+        }
     }
 
     static bool ShouldKeep(Avatar avatar)

@@ -1,0 +1,67 @@
+using Il2CppScheduleOne.Equipping;
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace ScheduleIEndgameArsenal;
+
+internal static partial class WeaponAnimations
+{
+    /// <summary>
+    /// Marks where the native parts rest on the cloned gun, so every held copy carries the markers
+    /// that its PartGroups measure from.
+    /// </summary>
+    internal static void PreparePrototype(Equippable_RangedWeapon weapon, WeaponSpec spec)
+    {
+        CaptureRest(weapon.transform, MagazinePath, MagazineRest);
+        if (spec.Id == "eg_auto_pistol") CaptureRest(weapon.transform, SlidePath, SlideRest);
+    }
+
+    internal static void ShotFired(Equippable_RangedWeapon weapon)
+    {
+        if (held == null || held.Weapon.Pointer != weapon.Pointer) return;
+        held.ShotActive = true;
+        if (fireState != null) fireState.speed = held.FireSpeed;
+    }
+
+    static void AfterViewmodelLateUpdate()
+    {
+        if (held == null) return;
+        try
+        {
+            if (!held.IsAlive()) Clear();
+            else held.Apply();
+        }
+        catch (Exception ex)
+        {
+            Clear();
+            Warn(ex);
+        }
+    }
+
+    sealed partial class HeldState
+    {
+        internal HeldState(Equippable_RangedWeapon weapon, WeaponSpec spec)
+        {
+            Weapon = weapon;
+            var model = weapon.transform.Find(spec.Id + "_OriginalModel")
+                ?? throw new InvalidOperationException("Arsenal weapon model is missing: " + spec.Id);
+            magazine = new PartGroup(weapon.transform, model, MagazinePath, MagazineRest,
+                spec.Id == "eg_m4"
+                    ? new[] { "MagazineUpper", "MagazineLower", "MagazineFloor" }
+                    : new[] { "Magazine", "MagazineFloor" });
+            if (spec.Id == "eg_auto_pistol")
+            {
+                var names = new List<string> { "Slide", "FrontSight", "RearSightLeft", "RearSightRight", "EjectionPort" };
+                for (var i = 0; i < 5; i++) names.Add("SlideSerrationL" + i);
+                for (var i = 0; i < 5; i++) names.Add("SlideSerrationR" + i);
+                slide = new PartGroup(weapon.transform, model, SlidePath, SlideRest, names.ToArray());
+            }
+
+            // The native clip is sped up, never slowed, so that it ends within one fire interval.
+            var length = weapon.transform.Find("M1911")?.GetComponent<Animation>()?[FireClip]?.length;
+            FireSpeed = length.HasValue ? Math.Max(1.0f, length.Value / spec.FireInterval) : 1.0f;
+            fireDuration = length.HasValue ? length.Value / FireSpeed : spec.FireInterval;
+        }
+    }
+}
