@@ -240,10 +240,12 @@ namespace Il2CppScheduleOne.StandIn
             AvatarWeapon("Avatar/Equippables/PumpShotgun", .8f);
 
             var magazine = Definition("m1911mag", "M1911 Magazine", 7, 20f, "M1911Mag");
-            magazine.Equippable = Model(new GameObject("M1911Mag_Equippable"), "Model", .1f).gameObject.AddComponent<Equippable>();
+            var magazineObject = Asset(new GameObject("M1911Mag_Equippable"));
+            Model(magazineObject, "Model", .1f);
+            magazine.Equippable = magazineObject.AddComponent<Equippable>();
 
             var pistol = Definition("m1911", "M1911", 7, 1000f, "M1911");
-            var weaponObject = new GameObject("M1911_Equippable");
+            var weaponObject = Asset(new GameObject("M1911_Equippable"));
             var weapon = weaponObject.AddComponent<Equippable_RangedWeapon>();
             weapon.Magazine = magazine;
             weapon.AvatarEquippable = pistolAvatar;
@@ -271,8 +273,16 @@ namespace Il2CppScheduleOne.StandIn
             definition.BasePurchasePrice = price;
             definition.RequiresLevelToPurchase = true;
             definition.RequiredRank = new FullRank(ERank.Hoodlum, 1);
-            definition.StoredItem = Model(new GameObject(storedName + "_Stored"), "Model", .2f).gameObject.AddComponent<Il2CppScheduleOne.Storage.StoredItem>();
+            definition.StoredItem = Asset(new GameObject(storedName + "_Stored")).AddComponent<Il2CppScheduleOne.Storage.StoredItem>();
+            Model(definition.StoredItem.gameObject, "Model", .2f);
             return definition;
+        }
+
+        /// <summary>A prefab of the game's: it outlives scene changes.</summary>
+        private static GameObject Asset(GameObject prefab)
+        {
+            Resources.Register("Prefabs/" + prefab.name, prefab);
+            return prefab;
         }
 
         private static AvatarRangedWeapon AvatarWeapon(string path, float length)
