@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace MelonLoader
 {
@@ -39,12 +40,12 @@ namespace MelonLoader
 
     public static class MelonLogger
     {
-        /// <summary>The static logger names the mod that the loader is running.</summary>
-        internal static string Current = "MelonLoader";
+        // The static logger names the mod whose code called it, as the loader does.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Msg(string text) => Write(MelonLoaderHost.NameOf(Assembly.GetCallingAssembly()), text);
 
-        public static void Msg(string text) => Write(Current, text);
-        public static void Warning(string text) => Write(Current, "[WARNING] " + text);
-        public static void Error(string text) => Write(Current, "[ERROR] " + text);
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Warning(string text) => Write(MelonLoaderHost.NameOf(Assembly.GetCallingAssembly()), "[WARNING] " + text);
 
         private static void Write(string name, string text) => Console.WriteLine($"[{name}] {text}");
 
@@ -54,7 +55,6 @@ namespace MelonLoader
             public Instance(string name) => this.name = name;
             public void Msg(string text) => Write(name, text);
             public void Warning(string text) => Write(name, "[WARNING] " + text);
-            public void Error(string text) => Write(name, "[ERROR] " + text);
         }
     }
 
@@ -66,8 +66,6 @@ namespace MelonLoader
     {
         private static readonly List<MelonMod> mods = new();
 
-        public static IReadOnlyList<MelonMod> Mods => mods;
-
         public static MelonMod Load(Assembly assembly)
         {
             var info = assembly.GetCustomAttribute<MelonInfoAttribute>()
@@ -76,31 +74,28 @@ namespace MelonLoader
             mod.Info = info;
             mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             mods.Add(mod);
-            Run(mod, () => mod.OnInitializeMelon());
+            mod.OnInitializeMelon();
             return mod;
         }
 
         public static void SceneWasLoaded(int buildIndex, string sceneName)
         {
-            foreach (var mod in mods.ToArray()) Run(mod, () => mod.OnSceneWasLoaded(buildIndex, sceneName));
+            foreach (var mod in mods.ToArray()) mod.OnSceneWasLoaded(buildIndex, sceneName);
         }
 
         public static void Update()
         {
-            foreach (var mod in mods.ToArray()) Run(mod, mod.OnUpdate);
+            foreach (var mod in mods.ToArray()) mod.OnUpdate();
         }
 
         public static void Unload(MelonMod mod)
         {
-            if (!mods.Remove(mod)) return;
-            Run(mod, mod.OnDeinitializeMelon);
+            if (!mods.Contains(mod)) return;
+            mod.OnDeinitializeMelon();
+            mods.Remove(mod);
         }
 
-        private static void Run(MelonMod mod, Action action)
-        {
-            MelonLogger.Current = mod.Info.Name;
-            try { action(); }
-            finally { MelonLogger.Current = "MelonLoader"; }
-        }
+        internal static string NameOf(Assembly assembly)
+            => mods.FirstOrDefault(mod => mod.GetType().Assembly == assembly)?.Info.Name ?? "MelonLoader";
     }
 }

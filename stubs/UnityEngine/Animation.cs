@@ -43,8 +43,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool IsPlaying(string name) => this[name]?.enabled == true;
-
         // A copy gets its own states rather than sharing the original's.
         internal override void OnCloned(IReadOnlyDictionary<Object, Object> map)
         {

@@ -68,14 +68,6 @@ namespace UnityEngine
 
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            var delta = target - current;
-            var distance = delta.magnitude;
-            if (distance <= maxDistanceDelta || distance == 0f) return target;
-            return current + delta / distance * maxDistanceDelta;
-        }
-
         // Component-wise product, used by the transform math.
         internal static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
 
@@ -167,42 +159,11 @@ namespace UnityEngine
             var t = Vector3.Cross(u, v) * 2f;
             return v + t * q.w + Vector3.Cross(u, t);
         }
-
-        /// <summary>Degrees in [0, 360), inverse of Euler (Y * X * Z).</summary>
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float sinX = Mathf.Clamp(2f * (w * x - y * z), -1f, 1f);
-                float ex = MathF.Asin(sinX), ey, ez;
-                if (MathF.Abs(sinX) < 0.9999f)
-                {
-                    ey = MathF.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
-                    ez = MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
-                }
-                else
-                {
-                    // Gimbal lock: Y and Z turn about the same axis, so all of it goes to Y.
-                    ey = MathF.Atan2(-2f * (x * z - w * y), 1f - 2f * (y * y + z * z));
-                    ez = 0f;
-                }
-                return new(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-            }
-            set => this = Euler(value);
-        }
-
-        private static float Wrap(float degrees)
-        {
-            degrees %= 360f;
-            return degrees < 0f ? degrees + 360f : degrees;
-        }
     }
 
     public static class Mathf
     {
-        public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
-        public const float Rad2Deg = 180f / MathF.PI;
 
         public static float MoveTowards(float current, float target, float maxDelta) =>
             MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
@@ -210,16 +171,6 @@ namespace UnityEngine
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
-        // Relative tolerance, with a tiny absolute floor, as the engine does.
-        public static bool Approximately(float a, float b) =>
-            MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
-
-        public static float Abs(float f) => MathF.Abs(f);
-        public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static float Sqrt(float f) => MathF.Sqrt(f);
     }
 
     public struct Color
@@ -234,7 +185,6 @@ namespace UnityEngine
 
         public static Color clear => new(0, 0, 0, 0);
         public static Color white => new(1, 1, 1, 1);
-        public static Color black => new(0, 0, 0, 1);
     }
 
     public struct Color32

@@ -212,7 +212,6 @@ namespace UnityEngine
             go.MarkDestroyed();
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
 
         /// <summary>Marks the object (for a component, its GameObject) to survive UnloadScene; the root's mark decides.</summary>
         public static void DontDestroyOnLoad(Object target)

@@ -29,8 +29,6 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer { }
-
     public class MeshFilter : Component { }
 
     public class Collider : Component { }
@@ -44,7 +42,6 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         /// <summary>Plain and settable in the stand-in; the engine finds the camera tagged MainCamera.</summary>
-        public static Camera main { get; set; }
 
         public float fieldOfView { get; set; } = 60f;
         public bool orthographic { get; set; }

@@ -91,18 +91,6 @@ namespace UnityEngine
         // Product of the scales up the chain; like the engine's, approximate under rotated non-uniform scale.
         public Vector3 lossyScale => parentRef == null ? localScale : Vector3.Scale(parentRef.lossyScale, localScale);
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
@@ -134,8 +122,6 @@ namespace UnityEngine
         }
 
         /// <summary>Rotation only.</summary>
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
     }
 
     /// <summary>Plain storage of the layout values; no layout is computed.</summary>
