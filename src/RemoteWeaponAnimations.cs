@@ -313,13 +313,9 @@ internal static class RemoteWeaponAnimations
             AvatarPointer = weapon.avatar?.Pointer ?? IntPtr.Zero;
             this.model = model;
             Sequence = previousSequence;
-            magazine = new(model, spec.Id == "eg_m4"
-                ? new[] { "MagazineUpper", "MagazineLower", "MagazineFloor" }
-                : new[] { "Magazine", "MagazineFloor" });
+            magazine = new(model, WeaponVisuals.MagazineParts(spec.Id));
             if (spec.Id != "eg_auto_pistol") return;
-            var names = new List<string> { "Slide", "FrontSight", "RearSightLeft", "RearSightRight", "EjectionPort" };
-            for (int i = 0; i < 5; i++) { names.Add("SlideSerrationL" + i); names.Add("SlideSerrationR" + i); }
-            slide = new(model, names.ToArray());
+            slide = new(model, WeaponVisuals.SlideParts());
         }
 
         internal bool IsEquipped()

@@ -1,6 +1,5 @@
 using Il2CppScheduleOne.Equipping;
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace ScheduleIEndgameArsenal;
@@ -46,17 +45,9 @@ internal static partial class WeaponAnimations
             Weapon = weapon;
             var model = weapon.transform.Find(spec.Id + "_OriginalModel")
                 ?? throw new InvalidOperationException("Arsenal weapon model is missing: " + spec.Id);
-            magazine = new PartGroup(weapon.transform, model, MagazinePath, MagazineRest,
-                spec.Id == "eg_m4"
-                    ? new[] { "MagazineUpper", "MagazineLower", "MagazineFloor" }
-                    : new[] { "Magazine", "MagazineFloor" });
+            magazine = new PartGroup(weapon.transform, model, MagazinePath, MagazineRest, WeaponVisuals.MagazineParts(spec.Id));
             if (spec.Id == "eg_auto_pistol")
-            {
-                var names = new List<string> { "Slide", "FrontSight", "RearSightLeft", "RearSightRight", "EjectionPort" };
-                for (var i = 0; i < 5; i++) names.Add("SlideSerrationL" + i);
-                for (var i = 0; i < 5; i++) names.Add("SlideSerrationR" + i);
-                slide = new PartGroup(weapon.transform, model, SlidePath, SlideRest, names.ToArray());
-            }
+                slide = new PartGroup(weapon.transform, model, SlidePath, SlideRest, WeaponVisuals.SlideParts());
 
             // The native clip is sped up, never slowed, so that it ends within one fire interval.
             var length = weapon.transform.Find("M1911")?.GetComponent<Animation>()?[FireClip]?.length;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace ScheduleIEndgameArsenal;
@@ -63,6 +64,19 @@ internal static class WeaponVisuals
         var model = Root(id + "_AmmoModel", parent);
         Magazine(model.transform, id, Vector3.zero);
         return model;
+    }
+
+    /// <summary>The parts that move with the magazine, as the part animations find them.</summary>
+    internal static string[] MagazineParts(string id) => id == "eg_m4"
+        ? new[] { "MagazineUpper", "MagazineLower", "MagazineFloor" }
+        : new[] { "Magazine", "MagazineFloor" };
+
+    /// <summary>The pistol's parts that move with its slide.</summary>
+    internal static string[] SlideParts()
+    {
+        var names = new List<string> { "Slide", "FrontSight", "RearSightLeft", "RearSightRight", "EjectionPort" };
+        for (var i = 0; i < 5; i++) { names.Add("SlideSerrationL" + i); names.Add("SlideSerrationR" + i); }
+        return names.ToArray();
     }
 
     static GameObject Root(string name, Transform parent)

@@ -145,7 +145,7 @@ namespace Il2CppScheduleOne.StandIn
         /// <summary>The listing row's add button: it adds only what the row allows.</summary>
         public bool AddToCart(string itemId, int quantity = 1)
         {
-            var row = Shop.listingUI.First(ui => ui.Listing.Item.ID == itemId);
+            var row = Row(itemId);
             if (!row.CanAddToCart()) return false;
             Shop.Cart.AddItem(row.Listing, quantity);
             return Shop.Cart.GetCartCount(row.Listing) > 0;
