@@ -30,8 +30,8 @@ internal static class RemoteWeaponAnimations
     private static int localSequence;
     /// <summary>
     /// observers is keyed by the AvatarAnimation pointer and completedSequences by the avatar
-    /// pointer. The second keeps the last sequence seen, so a rebound observer still ignores stale
-    /// messages.
+    /// pointer. The second keeps the last sequence completed, so a rebound observer still ignores
+    /// stale messages.
     /// </summary>
     private static readonly Dictionary<IntPtr, ObserverState> observers = [];
     private static readonly Dictionary<IntPtr, int> completedSequences = [];
@@ -74,7 +74,7 @@ internal static class RemoteWeaponAnimations
     {
         if (avatar?.Animation != null && observers.Remove(avatar.Animation.Pointer, out ObserverState observer))
         {
-            completedSequences[observer.AvatarPointer] = observer.Sequence;
+            completedSequences[observer.AvatarPointer] = observer.Completed;
             observer.Restore();
         }
     }
@@ -305,6 +305,11 @@ internal static class RemoteWeaponAnimations
         private float duration;
         private bool reloadActive;
         internal int Sequence { get; private set; }
+        /// <summary>
+        /// A reload still running is not complete, so an observer rebound by a replay takes the
+        /// sender's resends of it.
+        /// </summary>
+        internal int Completed => reloadActive ? Sequence - 1 : Sequence;
 
         internal ObserverState(AvatarRangedWeapon weapon, WeaponSpec spec, Transform model, int previousSequence)
         {

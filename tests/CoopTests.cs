@@ -165,6 +165,20 @@ public class CoopTests
     }
 
     [Fact]
+    public void AReplayDuringAReloadStillShowsTheReload()
+    {
+        var scene = Game.Scene(host: true);
+        scene.Equip("eg_m4");
+        scene.RunFor(.3f);
+        scene.Reload();
+        scene.RunFor(.2f);
+        // A peer becoming ready rebinds the held gun mid-reload; the reload's next resend shows on it again.
+        FromClient(scene.AddRemotePlayer(1), Key, Hello());
+        scene.RunFor(.3f);
+        Assert.True(((AvatarRangedWeapon)scene.LocalPlayer.Avatar.CurrentEquippable).isReloading);
+    }
+
+    [Fact]
     public void BlockedCartMayOnlyLowerArsenalItemsAndRefusesCheckoutWithTheReason()
     {
         var scene = Game.Scene(host: true);
