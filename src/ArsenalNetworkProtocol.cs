@@ -80,8 +80,8 @@ internal static class ArsenalNetworkProtocol
         {
             var fields = values[6 + index].Split(',');
             if (fields.Length != 4 || !TryInteger(fields[0], out var rank) || !TryInteger(fields[1], out var tier) ||
-                !TryPrice(fields[2], 1000000f, out var price) ||
-                !TryPrice(fields[3], 100000f, out var ammo)) return false;
+                !TryPrice(fields[2], ArsenalSettingsPolicy.MaximumWeaponPrice, out var price) ||
+                !TryPrice(fields[3], ArsenalSettingsPolicy.MaximumAmmoPrice, out var ammo)) return false;
             settings[index] = new WeaponShopSettings(rank, tier, price, ammo);
             if (!IsValid(settings[index])) return false;
         }
@@ -108,8 +108,8 @@ internal static class ArsenalNetworkProtocol
     /// </summary>
     private static bool IsValid(WeaponShopSettings value) =>
         value.Rank is >= 0 and <= 10 && value.Tier is >= 1 and <= 5 &&
-        float.IsFinite(value.Price) && value.Price is >= 0f and <= 1000000f &&
-        float.IsFinite(value.AmmoPrice) && value.AmmoPrice is >= 0f and <= 100000f;
+        float.IsFinite(value.Price) && value.Price is >= 0f and <= ArsenalSettingsPolicy.MaximumWeaponPrice &&
+        float.IsFinite(value.AmmoPrice) && value.AmmoPrice is >= 0f and <= ArsenalSettingsPolicy.MaximumAmmoPrice;
 
     private static bool TryInteger(string? value, out int result)
     {

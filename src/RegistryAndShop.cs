@@ -166,7 +166,7 @@ internal static partial class RegistryAndShop
                 .GetComponent<AvatarEquippable>();
             // Do not make this the Avatar asset's own path: doing so makes the game reload the Avatar every time
             // the weapon is equipped. Game code adds the equippable's AssetPath key before wearing it.
-            avatar.AssetPath = "EndgameArsenal/" + spec.Id;
+            avatar.AssetPath = AvatarWeapons.PathPrefix + spec.Id;
             weapon.AvatarEquippable = avatar;
         }
         WeaponBehavior.Configure(weapon, spec, ammo);

@@ -41,7 +41,7 @@ internal sealed class ScopeOverlay : IDisposable
 
             // A 1×1 black texture is stretched across all four shades.
             blackTexture = MakeTexture("EndgameArsenal_ScopeOutside", 1, [0, 0, 0, 255]);
-            lensTexture = MakeTexture("EndgameArsenal_ScopeEyepiece", 1024, ScopeOverlayPixels.Generate());
+            lensTexture = MakeTexture("EndgameArsenal_ScopeEyepiece", ScopeOverlayPixels.Size, ScopeOverlayPixels.Generate());
             for (int i = 0; i < shades.Length; i++) shades[i] = MakeImage("Opaque outside " + i, root.transform, blackTexture);
             eyepiece = MakeImage("Lens and reticle", root.transform, lensTexture);
 

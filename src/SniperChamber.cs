@@ -103,7 +103,7 @@ namespace ScheduleIEndgameArsenal
                 // Local first-person rounds are already handled by the fire
                 // prefix above. Only an actual replicated third-person shot of
                 // our weapon queues one second bolt cycle.
-                if (__instance.AssetPath != "EndgameArsenal/eg_sniper") return;
+                if (__instance.AssetPath != AvatarWeapons.PathPrefix + "eg_sniper") return;
                 var avatar = Player.Local?.Avatar;
                 if (avatar != null && __instance.avatar != null
                     && avatar.Pointer == __instance.avatar.Pointer) return;
@@ -223,7 +223,7 @@ namespace ScheduleIEndgameArsenal
             var avatarWeapon = cycle.AvatarWeapon;
             if (avatarWeapon == null || !avatarWeapon.isActiveAndEnabled
                 || !avatarWeapon._equipped
-                || avatarWeapon.AssetPath != "EndgameArsenal/eg_sniper") return false;
+                || avatarWeapon.AssetPath != AvatarWeapons.PathPrefix + "eg_sniper") return false;
             var equippable = avatarWeapon.avatar?.CurrentEquippable;
             // Compare the native pointers.
             return equippable != null &&
