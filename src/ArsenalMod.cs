@@ -29,16 +29,16 @@ namespace ScheduleIEndgameArsenal
             settings = new ArsenalSettings(() => { settingsDirty = true; nextAttempt = 0f; });
             RegistryAndShop.BindSettings(settings);
             patches = new HarmonyLib.Harmony("examplemaker.schedulei.endgamearsenal");
-            ArsenalNetworkSession.Initialize(patches!, settings!);
-            RegistryAndShop.Initialize(patches!);
-            WeaponBehavior.Initialize(patches!);
-            AvatarWeapons.Initialize(patches!);
-            HandPoses.Initialize(patches!);
-            WeaponAnimations.Initialize(patches!);
-            RemoteWeaponAnimations.Initialize(patches!, null);
-            SniperScope.Initialize(patches!);
-            SniperTargets.Initialize(patches!);
-            SniperChamber.Initialize(patches!);
+            ArsenalNetworkSession.Initialize(patches, settings);
+            RegistryAndShop.Initialize(patches);
+            WeaponBehavior.Initialize(patches);
+            AvatarWeapons.Initialize(patches);
+            HandPoses.Initialize(patches);
+            WeaponAnimations.Initialize(patches);
+            RemoteWeaponAnimations.Initialize(patches, null);
+            SniperScope.Initialize(patches);
+            SniperTargets.Initialize(patches);
+            SniperChamber.Initialize(patches);
             LoggerInstance.Msg("Endgame Arsenal 1.0.5 local test: " +
                                "co-op settings and remote weapon animations.");
         }

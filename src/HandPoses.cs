@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using Il2Cpp;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppRootMotion;
 using Il2CppRootMotion.FinalIK;
 using Il2CppScheduleOne.AvatarFramework;
@@ -47,18 +46,18 @@ internal static partial class HandPoses
   var avatar=equippable.avatar; if(!IsLongGun(spec)||avatar?.Animation==null)return;
   // Binding the same avatar and model again keeps the existing state and its blend. Any other
   // state is released first so the solver gets its old target back.
-  var key=((Il2CppObjectBase)avatar.Animation).Pointer; if(Avatars.TryGetValue(key,out var state)){if(state.Matches(avatar,model))return;state.Release();}
+  var key=avatar.Animation.Pointer; if(Avatars.TryGetValue(key,out var state)){if(state.Matches(avatar,model))return;state.Release();}
   // When no left-arm chain can be built, no entry is stored and the avatar keeps its own pose.
   var created=SupportState.TryCreate(avatar,avatar.Animation._animator,model,spec,equippable); if(created!=null)Avatars[key]=created;
  }
- internal static void ClearAvatar(Avatar? avatar) { if(avatar?.Animation==null||!Avatars.Remove(((Il2CppObjectBase)avatar.Animation).Pointer,out var state))return; state.Release(); }
+ internal static void ClearAvatar(Avatar? avatar) { if(avatar?.Animation==null||!Avatars.Remove(avatar.Animation.Pointer,out var state))return; state.Release(); }
  private static void AfterAvatarAnimation(AvatarAnimation __instance)
  {
-  if(!Avatars.TryGetValue(((Il2CppObjectBase)__instance).Pointer,out var state))return;
+  if(!Avatars.TryGetValue(__instance.Pointer,out var state))return;
   // The entry is dropped once the avatar holds a different equippable. After an exception the
   // entry is released and removed, so a failing avatar is not retried every frame.
-  try { if(!state.IsEquipped()){state.Release();Avatars.Remove(((Il2CppObjectBase)__instance).Pointer);return;}state.Apply(); }
-  catch(Exception ex){state.Release();Avatars.Remove(((Il2CppObjectBase)__instance).Pointer);Warn(ex);}
+  try { if(!state.IsEquipped()){state.Release();Avatars.Remove(__instance.Pointer);return;}state.Apply(); }
+  catch(Exception ex){state.Release();Avatars.Remove(__instance.Pointer);Warn(ex);}
  }
  public static void Reset() { ClearFirstPerson();foreach(var state in Avatars.Values)state.Release();Avatars.Clear();failures=0; }
  private static void ClearFirstPerson(){firstPersonState?.Release();firstPersonState=null;firstPersonWeapon=null;}
@@ -111,10 +110,10 @@ internal static partial class HandPoses
    return new(avatar,model,spec,equippable,solver);
   }
   public bool Matches(Avatar candidate,Transform candidateModel)=>avatar==candidate&&model==candidateModel;
-  public bool IsEquipped()=>avatar!=null&&model!=null&&equippable!=null&&avatar.CurrentEquippable!=null&&((Il2CppObjectBase)avatar.CurrentEquippable).Pointer==((Il2CppObjectBase)equippable).Pointer;
+  public bool IsEquipped()=>avatar!=null&&model!=null&&equippable!=null&&avatar.CurrentEquippable!=null&&avatar.CurrentEquippable.Pointer==equippable.Pointer;
   public void Apply()
   {
-   var ranged=((Il2CppObjectBase?)equippable)?.TryCast<AvatarRangedWeapon>();
+   var ranged=equippable?.TryCast<AvatarRangedWeapon>();
    // The hand is freed while ragdolled, culled, seated, standing up, reloading or still equipping.
    // Release hands the solver back its old settings.
    if(avatar==null||model==null||wrist==null||avatar.Ragdolled||avatar.IsCulled||avatar.Animation?.IsSeated==true||avatar.Animation?.StandUpAnimationPlaying==true||(ranged!=null&&(ranged.isReloading||ranged.timeEquipped<ranged.EquipTime)))

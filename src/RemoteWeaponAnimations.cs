@@ -148,7 +148,7 @@ internal static class RemoteWeaponAnimations
 
     internal static void RefreshLocalReload()
     {
-        if (reloading == null || reloadingSpec == null || reloading == null) return;
+        if (reloading == null || reloadingSpec == null) return;
         float elapsed = Math.Clamp(reloading.timeSinceReloadStart, 0, reloadDuration);
         if (!float.IsFinite(elapsed)) return;
         // x carries the duration, y the ammo and z the elapsed time. The end message sends zeros

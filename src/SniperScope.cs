@@ -6,7 +6,6 @@ using Il2CppScheduleOne;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Equipping;
 using Il2CppScheduleOne.PlayerScripts;
-using Il2CppScheduleOne.UI;
 using UnityEngine;
 
 namespace ScheduleIEndgameArsenal
