@@ -12,7 +12,6 @@ using Il2CppScheduleOne.Persistence;
 
 namespace ScheduleIEndgameArsenal
 {
-    // ---------- Melon entry ----------
     public sealed class ArsenalMod : MelonMod
     {
         private HarmonyLib.Harmony? patches;

@@ -127,10 +127,10 @@ namespace ScheduleIEndgameArsenal
                                          * (absY - distance));
                 alpha = Math.Max(alpha, Coverage(Math.Min(horizontal, vertical), 0.0047));
 
-                var short_ = distance - 0.05;
-                var shortX = Coverage(Math.Abs(absX - short_), 0.0011)
+                var tick = distance - 0.05;
+                var shortX = Coverage(Math.Abs(absX - tick), 0.0011)
                              * Coverage(absY, 0.0095);
-                var shortY = Coverage(Math.Abs(absY - short_), 0.0011)
+                var shortY = Coverage(Math.Abs(absY - tick), 0.0011)
                              * Coverage(absX, 0.0095);
                 alpha = Math.Max(alpha, Math.Max(shortX, shortY));
             }

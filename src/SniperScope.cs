@@ -172,7 +172,7 @@ namespace ScheduleIEndgameArsenal
             var visibleAngle=Math.Min(Math.PI/2.0,horizontal+bodyAngle);
             // The small epsilon keeps a target exactly on the boundary from failing through
             // rounding.
-            return (float)Math.Min(forwardDot,1f)>=Math.Cos(visibleAngle)-.0000001;
+            return Math.Min(forwardDot,1f)>=Math.Cos(visibleAngle)-.0000001;
         }
     }
 }
